@@ -1,0 +1,3 @@
+namespace QuaviNia.XTime.Wechat.Tenpay.Localization;
+
+public class TenpayResource { }
