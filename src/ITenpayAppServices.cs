@@ -34,5 +34,5 @@ public interface IWechatTenpayCertificateManagerFactoryAppService
 
 public interface IWechatTenpayCertificateValueFactoryAppService
 {
-    CertificatePrivateKeyAndSerialNumberDto Create(string wxAppId, string pkcsCert, string platFromPayId);
+    CertificatePrivateKeyAndSerialNumberDto Create(string wxAppId, string pkcsCert, string platformPayId);
 }

@@ -74,9 +74,9 @@ public class PayAppService : TenpayAppService, IPayAppService
                 throw new BusinessException(code: "ApplicationClient");
             }
 
-            var appcationClientConfig = JsonHelper.Deserialize<ApplicationClientConfigDto>(applicationClient.Config);
+            var applicationClientConfig = JsonHelper.Deserialize<ApplicationClientConfigDto>(applicationClient.Config);
 
-            if (appcationClientConfig == null)
+            if (applicationClientConfig == null)
             {
                 throw new BusinessException(code: "ApplicationClientConfig");
             }
@@ -93,7 +93,7 @@ public class PayAppService : TenpayAppService, IPayAppService
             var request = new CreatePayTransactionJsapiRequest
             {
                 OutTradeNumber = input.OrderNo,
-                AppId = appcationClientConfig.PlatformAppId,
+                AppId = applicationClientConfig.PlatformAppId,
                 Description = input.Description,
                 NotifyUrl = payment.NotifyUrl,
                 Amount = new CreatePayTransactionJsapiRequest.Types.Amount
@@ -113,7 +113,7 @@ public class PayAppService : TenpayAppService, IPayAppService
                 _logger.LogInformation("JSAPI 下单成功（状态码：{0}）。", response.GetRawStatus());
                 var prepay_id = response.PrepayId;
 
-                var data = client.GenerateParametersForJsapiPayRequest(appId: appcationClientConfig.PlatformAppId,
+                var data = client.GenerateParametersForJsapiPayRequest(appId: applicationClientConfig.PlatformAppId,
                     prepayId: prepay_id);
                 responseDto = data;
             }

@@ -20,12 +20,12 @@ public class WechatTenpayCertificateValueFactoryAppService : IWechatTenpayCertif
 
     }
 
-    public CertificatePrivateKeyAndSerialNumberDto Create(string wxAppId,string pkcsCert, string platFromPayId)
+    public CertificatePrivateKeyAndSerialNumberDto Create(string wxAppId,string pkcsCert, string platformPayId)
     {
       return _dictionary.GetOrAdd(wxAppId, _ =>
       new Lazy<CertificatePrivateKeyAndSerialNumberDto>(() =>
       {
-          var result = CertificateHelper.GetPrivateKeyAndSerialNumber(pkcsCert, platFromPayId);
+          var result = CertificateHelper.GetPrivateKeyAndSerialNumber(pkcsCert, platformPayId);
           if (result[0] == null)
           {
               throw new BusinessException(message: "商户证书解析失败", code: "商户证书解析失败");
