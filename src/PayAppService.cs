@@ -111,11 +111,8 @@ public class PayAppService : TenpayAppService, IPayAppService
             if (response.IsSuccessful())
             {
                 _logger.LogInformation("JSAPI 下单成功（状态码：{0}）。", response.GetRawStatus());
-                var prepay_id = response.PrepayId;
-
-                var data = client.GenerateParametersForJsapiPayRequest(appId: applicationClientConfig.PlatformAppId,
-                    prepayId: prepay_id);
-                responseDto = data;
+                responseDto = client.GenerateParametersForJsapiPayRequest(appId: applicationClientConfig.PlatformAppId,
+                    prepayId: response.PrepayId);
             }
             else
             {
@@ -207,7 +204,7 @@ public class PayAppService : TenpayAppService, IPayAppService
                     var callbackResource = client.DecryptEventResource<TransactionResource>(callbackModel);
                     _logger.LogInformation("解密参数:" + JsonHelper.SerializeObject(callbackResource));
 
-                    var decryptResponse = new WechatPayNotifyTransactionValidDecryptResponseDto
+                    response = new WechatPayNotifyTransactionValidDecryptResponseDto
                     {
                         Result = true,
                         AppId = callbackResource.AppId,
@@ -222,8 +219,6 @@ public class PayAppService : TenpayAppService, IPayAppService
                         Payer = callbackResource.Payer,
                         SuccessTime = callbackResource.SuccessTime,
                     };
-
-                    response = decryptResponse;
                 }
                 else
                 {

@@ -51,12 +51,10 @@ public class WechatTenpayHttpClientFactoryAppService : IWechatTenpayHttpClientFa
                 AutoEncryptRequestSensitiveProperty = true,
             };
 
-            var client = WechatTenpayClientBuilder
+            return WechatTenpayClientBuilder
                 .Create(options)
                 .UseHttpClient(this._httpClientFactory.CreateClient(),false)
                 .Build();
-
-            return client;
         }
         catch (Exception e)
         {

@@ -69,8 +69,7 @@ public class PayAdminAppService : TenpayAppService, IPayAdminAppService
             }
         };
 
-        var response = await client.ExecuteCreateRefundDomesticRefundAsync(request).ConfigureAwait(false);
-        return response;
+        return await client.ExecuteCreateRefundDomesticRefundAsync(request).ConfigureAwait(false);
     }
 
     public async Task<GetRefundDomesticRefundByOutRefundNumberResponse?> GetRefundByRefundNo(
@@ -90,9 +89,7 @@ public class PayAdminAppService : TenpayAppService, IPayAdminAppService
             OutRefundNumber = input.OutRefundNumber,
         };
 
-        var response = await client.ExecuteGetRefundDomesticRefundByOutRefundNumberAsync(request)
+        return await client.ExecuteGetRefundDomesticRefundByOutRefundNumberAsync(request)
             .ConfigureAwait(false);
-
-        return response;
     }
 }
